@@ -1,0 +1,354 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.IO;
+using System.Runtime.Serialization.Json;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
+using System.Net.Security;
+using Briledex.iDClass;
+
+namespace Briledex
+{
+    /// <summary>
+    /// Reads and writes the USB user file as fixed-size records, with fingerprint templates kept in
+    /// a separate stream.
+    /// </summary>
+    [ComVisible(false)]
+    public static class EvmeLinUsbUserManagement
+    {
+        /// <summary>
+        /// Code page 1252 stores one byte per character, so the byte sizes below are also character
+        /// limits.
+        /// </summary>
+        static Encoding s_Enc = Encoding.GetEncoding(1252);
+
+        /// <summary>
+        /// Field order and sizes are the file record layout: 92 bytes per user, with no padding.
+        /// Reordering or resizing any field changes the format.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi), Serializable]
+        private struct UsbUserStruct
+        {
+            private uint pis_mais_sig;
+            private uint pis_menos_sig;
+            public uint cartao_rfid;
+            public uint codigo;
+            public byte num_digitais; //Max= 10.
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
+            private byte[] bytesSenha;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 52)]
+            private byte[] bytesNome;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+            private byte[] bytesBarras;
+            public byte privilegios; //Nível
+
+            public ulong PIS
+            {
+                // PIS is stored as two 32-bit halves, high half first. Example: 12345678901 gives
+                // high 2 and low 3755744309.
+                get { return (((ulong)pis_mais_sig) << 32) + pis_menos_sig; }
+                set { pis_mais_sig = (uint)(value >> 32); pis_menos_sig = (uint)(value & 0xFFFFFFFF); }
+            }
+            public string Senha
+            {
+                get
+                {
+                    // The text ends at the first zero byte; a field with no zero uses all 6 bytes.
+                    int i = 0;
+                    for (; i < bytesSenha.Length; i++)
+                        if (bytesSenha[i] == 0)
+                            break;
+                    if (i == 0)
+                        return "";
+                    return s_Enc.GetString(bytesSenha, 0, i);
+                }
+
+                // Clearing first leaves zero padding after a shorter value. Null leaves all zeros,
+                // which reads back as "". Values over 6 bytes are cut, with no terminator.
+                set
+                {
+                    if (bytesSenha == null)
+                        bytesSenha = new byte[6];
+                    Array.Clear(bytesSenha, 0, 6);
+                    if (value != null)
+                    {
+                        byte[] aux = s_Enc.GetBytes(value);
+                        if (aux.Length > 6)
+                        {
+                            Array.Copy(aux, bytesSenha, 6);
+                            return;
+                        }
+
+                        Array.Copy(aux, bytesSenha, aux.Length);
+                    }
+                }
+            }
+
+            public string Nome
+            {
+                get
+                {
+                    int i = 0;
+                    for (; i < bytesNome.Length; i++)
+                        if (bytesNome[i] == 0)
+                            break;
+                    if (i == 0)
+                        return "";
+                    return s_Enc.GetString(bytesNome, 0, i);
+                }
+
+                // Same rule as Senha with 52 bytes: a 60-character name keeps its first 52
+                // characters.
+                set
+                {
+                    if (bytesNome == null)
+                        bytesNome = new byte[52];
+                    Array.Clear(bytesNome, 0, 52);
+                    if (value != null)
+                    {
+                        byte[] aux = s_Enc.GetBytes(value);
+                        if (aux.Length > 52)
+                        {
+                            Array.Copy(aux, bytesNome, 52);
+                            return;
+                        }
+                        Array.Copy(aux, bytesNome, aux.Length);
+                    }
+                }
+            }
+
+            public string Barras
+            {
+                get
+                {
+                    int i = 0;
+                    for (; i < bytesBarras.Length; i++)
+                        if (bytesBarras[i] == 0)
+                            break;
+                    if (i == 0)
+                        return "";
+                    return s_Enc.GetString(bytesBarras, 0, i);
+                }
+
+                // Same rule as Senha with 16 bytes.
+                set
+                {
+                    if (bytesBarras == null)
+                        bytesBarras = new byte[16];
+                    Array.Clear(bytesBarras, 0, 16);
+                    if (value != null)
+                    {
+                        byte[] aux = s_Enc.GetBytes(value);
+                        if (aux.Length > 16)
+                        {
+                            Array.Copy(aux, bytesBarras, 16);
+                            return;
+                        }
+                        Array.Copy(aux, bytesBarras, aux.Length);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes one record per user to bwUsr and that user's templates, in the same order, to
+        /// bwTmpl. The two streams belong together: a reader finds a user's templates only by
+        /// counting through the earlier records.
+        /// </summary>
+        public static void GravarDados(IList<RentelioUsuario> usrs, BinaryWriter bwUsr, BinaryWriter bwTmpl)
+        {
+            foreach (RentelioUsuario cusr in usrs)
+            {
+                UsbUserStruct u = new UsbUserStruct();
+                u.PIS = cusr.PIS;
+                // The record field is 32 bits, so the cast keeps only the low 32 bits of RFID.
+                u.cartao_rfid = (uint)cusr.RFID;
+                u.codigo = cusr.Codigo;
+                u.Senha = cusr.Senha;
+                u.Nome = cusr.Nome;
+                u.Barras = cusr.Barras;
+                u.privilegios = cusr.Priv;
+
+                // Without a template stream the record says zero templates, even when the user has
+                // some.
+                int nTmpls = 0;
+                if (bwTmpl != null)
+                {
+                    if (cusr.Digitais != null)
+                    {
+                        foreach (byte[] aDig in cusr.Digitais)
+                        {
+                            // Null entries are skipped and not counted.
+                            if (aDig != null)
+                            {
+                                // Every template takes exactly 4087 bytes. Longer ones are cut and
+                                // shorter ones are padded with zeros.
+                                byte[] bBuffer = new byte[4087]; //TEMPLATE_FFD_SIZE
+                                if (aDig.Length > 4087)
+                                    Array.Copy(aDig, 0, bBuffer, 0, 4087);
+                                else
+                                    aDig.CopyTo(bBuffer, 0);
+                                bwTmpl.Write(bBuffer);
+                                nTmpls += 1;
+                            }
+                        }
+                        if (nTmpls > 10)
+                            throw new ApplicationException("Mais de 10 digitais para um usuário!");
+                    }
+                }
+
+                // LerDados uses this count to know how many templates to read back.
+                u.num_digitais = (byte)nTmpls;
+                byte[] raw = Briledex.ProtoPackets.RawSerialize(u);
+                bwUsr.Write(raw);
+            }
+        }
+
+        /// <summary>
+        /// Reads the records written by GravarDados. An empty user file gives an empty list.
+        /// </summary>
+        public static IList<RentelioUsuario> LerDados(BinaryReader brUsr, BinaryReader brTmpl)
+        {
+            // A length that is not a whole number of records is rejected before anything is read.
+            if (brUsr.BaseStream.Length % Marshal.SizeOf(typeof(UsbUserStruct)) != 0)
+                throw new ApplicationException("Tamanho do arquivo de usuários inválido!");
+
+            List<RentelioUsuario> lstRet = new List<RentelioUsuario>();
+
+            int nUsers = (int)brUsr.BaseStream.Length / Marshal.SizeOf(typeof(UsbUserStruct));
+            for (int i = 0; i < nUsers; i++)
+            {
+                UsbUserStruct uus = (UsbUserStruct)
+                    Briledex.ProtoPackets.ReadStruct(brUsr.ReadBytes(Marshal.SizeOf(typeof(UsbUserStruct))), typeof(UsbUserStruct));
+
+                RentelioUsuario cusr = new RentelioUsuario();
+                cusr.PIS = uus.PIS;
+                cusr.RFID = uus.cartao_rfid;
+                cusr.Codigo = uus.codigo;
+                cusr.Senha = uus.Senha;
+                cusr.Nome = uus.Nome;
+                cusr.Barras = uus.Barras;
+                cusr.Priv = uus.privilegios;
+
+                // With no template stream Digitais stays null. Otherwise each user takes the next
+                // num_digitais blocks, so the stream position carries over from one user to the
+                // next.
+                if (brTmpl != null)
+                {
+                    byte[][] aTmpls = new byte[uus.num_digitais][];
+                    for (int j = 0; j < uus.num_digitais; j++)
+                        aTmpls[j] = brTmpl.ReadBytes(4087);
+                    cusr.Digitais = aTmpls;
+                }
+
+                lstRet.Add(cusr);
+            }
+
+            return lstRet;
+        }
+    }
+
+    [ComVisible(false)]
+    public class RentelioUsuario
+    {
+        public string Nome { get; set; }
+        public UInt64 PIS { get; set; }
+        public UInt32 Codigo { get; set; }
+        public string Senha { get; set; }
+        public string Barras { get; set; }
+        public UInt64 RFID { get; set; }
+        public Byte Priv { get; set; }
+        public IList<byte[]> Digitais { get; set; }
+    }
+
+    static class Util
+    {
+        public const string REPinvalido = "modelo invalido";
+        public static int GetInt(object oInt)
+        {
+            return GetInt(oInt, 0);
+        }
+
+        /// <summary>
+        /// Parses loosely formatted numbers and returns nDefault for null, DBNull, blank or
+        /// unparsable text. Dots, spaces and "R$" are removed, and everything from the first comma
+        /// on is dropped without rounding. Example: "R$ 1.234,56" gives 1234.
+        /// </summary>
+        public static int GetInt(object oInt, int nDefault)
+        {
+            try
+            {
+                if (oInt == DBNull.Value || oInt == null)
+                    return nDefault;
+                string str = oInt.ToString().Trim();
+                if (str == "")
+                    return nDefault;
+                str = str.Replace(".", "");
+                str = str.Replace(" ", "");
+                str = str.ToUpper().Replace("R$", "");
+                int n = str.IndexOf(",");
+                // A comma at position 0 is kept, so the parse fails and the default is returned.
+                if (n > 0)
+                    str = str.Substring(0, n);
+                return int.Parse(str);
+            }
+            catch
+            {
+                return nDefault;
+            }
+        }
+
+        /// <summary>
+        /// Each row maps the five-digit model code found in a serial number to its model name.
+        /// </summary>
+        private static string[,] RepModelos = new string[,]
+            {
+                { "00046" , "ID BIO"},
+                { "00196" , "iDX Mult"},
+                { "00210" , "iDX Card"},
+                { "00211" , "iDX Bio"},
+                { "00001" , "iDClass TESTE"},
+                { "00368" , "iDClass Barras S"},
+                { "00367" , "iDClass Barras"},
+                { "00370" , "iDClass Prox S"},
+                { "00371" , "iDClass Bio"},
+                { "00372" , "iDClass Bio S"},
+                { "00373" , "iDClass Bio Barras"},
+                { "00374" , "iDClass Bio Barras S"},
+                { "00375" , "iDClass Bio Prox"},
+                { "00376" , "iDClass Bio Prox S"},
+                { "00377" , "iDClass Mult"},
+                { "00378" , "iDClass Mult S"},
+                { "37377" , "iDClass 373 Mult"},
+                { "37375" , "iDClass 373 Bio Prox"},
+                { "37373" , "iDClass 373 Bio Barras"},
+                { "37371" , "iDClass 373 Bio"},
+                { "37369" , "iDClass 373 Prox"},
+                { "37367" , "iDClass 373 Barras"},
+                { "00888" , "iDClass Facial"},
+                { "00889" , "iDClass Facial S"}
+            };
+        /// <summary>
+        /// Accepts only 17-character numeric serials that start with "00014" or "37300". Characters
+        /// 5 to 9 pick the model; for example, "00014003711234567" gives "iDClass Bio". Anything
+        /// else returns REPinvalido.
+        /// </summary>
+        public static string ValidaModeloREP(String SN)
+        {
+            long tmp;
+            if (SN.Length == 17 && long.TryParse(SN, out tmp))
+            {
+                if (SN.StartsWith("00014") || SN.StartsWith("37300"))
+                {
+                    String s = SN.Substring(5, 5);
+                    // Length counts every cell, so half of it is the number of rows.
+                    for (int i = 0; i < RepModelos.Length / 2; i++)
+                        if (RepModelos[i, 0] == s)
+                            return RepModelos[i, 1];
+                }
+            }
+            return Util.REPinvalido;
+        }
+    }
+}
