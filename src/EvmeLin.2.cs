@@ -231,9 +231,10 @@ namespace Briledex
                 cusr.Barras = uus.Barras;
                 cusr.Priv = uus.privilegios;
 
-                // With no template stream Digitais stays null. Otherwise each user takes the next
+                // With no template stream Digitais stays empty. Otherwise each user takes the next
                 // num_digitais blocks, so the stream position carries over from one user to the
                 // next.
+                cusr.Digitais = new byte[0][];
                 if (brTmpl != null)
                 {
                     byte[][] aTmpls = new byte[uus.num_digitais][];

@@ -517,21 +517,21 @@ namespace Briledex
                 versionFW = about.VersionFW;
                 versionMRP = about.VersionMRP;
 
-                var resp = RestJSON.SendJson<InfoResult>(m_ip, "get_system_information", m_iDClassSession, iDClassPort);
-                OnLog(resp);
-                if (resp.Codigo != 200)
+                var info = RestJSON.SendJson<InfoResult>(m_ip, "get_system_information", m_iDClassSession, iDClassPort);
+                OnLog(info);
+                if (info.Codigo != 200)
                     return false;
-                papel_acumulado = resp.TotalPaper;
-                restante_bobina = resp.CoilPaper;
+                papel_acumulado = info.TotalPaper;
+                restante_bobina = info.CoilPaper;
                 // The JSON interface has no roll size, so 0 is returned.
                 tam_bobina = 0;
-                cortes = resp.Cuts;
+                cortes = info.Cuts;
                 // The device reports uptime in minutes. It is multiplied by 60 to give seconds,
                 // matching the binary path.
-                uptime = resp.UpTime * 60;
-                nsr_atual = resp.LastNSR;
+                uptime = info.UpTime * 60;
+                nsr_atual = info.LastNSR;
                 // A missing paper flag counts as paper present.
-                paper_ok = resp.PaperOK ?? true;
+                paper_ok = info.PaperOK ?? true;
                 return true;
             }
 
@@ -1635,12 +1635,12 @@ namespace Briledex
 
             if (this.m_iDClassSession != null)
             {
-                AFDRequest req = new AFDRequest();
-                req.NSR = nsr;
+                AFDRequest afdReq = new AFDRequest();
+                afdReq.NSR = nsr;
                 // NSR 0 requests an unlimited batch, while any positive NSR requests 1000 lines.
                 // LerAFD relies on the 1000 to decide whether to page on.
-                req.Limit = (nsr > 0) ? 1000 : 0;
-                AFDResultLines json = (AFDResultLines)RestJSON.SendJson(m_ip, req, typeof(AFDResultLines), m_iDClassSession, iDClassPort, isRep671);
+                afdReq.Limit = (nsr > 0) ? 1000 : 0;
+                AFDResultLines json = (AFDResultLines)RestJSON.SendJson(m_ip, afdReq, typeof(AFDResultLines), m_iDClassSession, iDClassPort, isRep671);
                 OnLog(json);
                 if (json != null)
                 {

@@ -657,43 +657,43 @@ namespace Briledex
 		/// Reply codes OK, ERROR and BUSY sit in separate high bits, apart from the request codes
 		/// below 0x1000.
 		/// </summary>
-		public enum COMM_CMD
+		public enum Commands
 		{
-			COMM_CMD_AUTH					= 0x0100,
-			COMM_CMD_DISCONNECT				= 0x0101,
-			COMM_CMD_INFO					= 0x0200,
-			COMM_CMD_GET_CFG_NET			= 0x0210,
-			COMM_CMD_SET_CFG_NET			= 0x0211,
-			COMM_CMD_GET_CFG_HVERAO			= 0x0220, 
-			COMM_CMD_SET_CFG_HVERAO			= 0x0221,
-			COMM_CMD_GET_EMPREG				= 0x0230,
-			COMM_CMD_SET_EMPREG				= 0x0231,
-			COMM_CMD_GET_TIME				= 0x0240,
-			COMM_CMD_SET_TIME				= 0x0241,
-			COMM_CMD_GET_ALL_USRS			= 0x0300,
-			COMM_CMD_GET_ALL_USRS_NDIG		= 0x0301,
-			COMM_CMD_GET_USR_INFO			= 0x0310,
-			COMM_CMD_SET_USR_INFO			= 0x0320,
-			COMM_CMD_ADD_USR_TMPL			= 0x0330,	
-			COMM_CMD_GET_USR_TMPLS			= 0x0331,
-			COMM_CMD_DEL_USR_TMPLS			= 0x0332,
+			CMD_START					= 0x0100,
+			CMD_EXIT				= 0x0101,
+			CMD_GET_INFO					= 0x0200,
+			CMD_GET_NET_CFG			= 0x0210,
+			CMD_SET_NET_CFG			= 0x0211,
+			CMD_GET_HVERAO_CFG			= 0x0220, 
+			CMD_SET_HVERAO_CFG			= 0x0221,
+			CMD_GET_EMPREG				= 0x0230,
+			CMD_SET_EMPREG				= 0x0231,
+			CMD_GET_TIME				= 0x0240,
+			CMD_SET_TIME				= 0x0241,
+			CMD_GET_USR_LIST			= 0x0300,
+			CMD_GET_USR_LIST_NDIG		= 0x0301,
+			CMD_GET_USR_INFO			= 0x0310,
+			CMD_CREATE_UPDATE_USER			= 0x0320,
+			CMD_CREATE_UPDATE_TEMPLATE			= 0x0330,	
+			CMD_GET_USR_TEMPLATE			= 0x0331,
+			CMD_DELETE_USER_TEMPLATES			= 0x0332,
 			COMM_CMD_STORE_USR_TMPL			= 0x0333,
 			COMM_CMD_LOAD_USR_TMPL			= 0x0334,
-			COMM_CMD_DEL_USR				= 0x0340,
-			COMM_CMD_AFD_FIND_NSR			= 0x0351,
-			COMM_CMD_AFD_GET				= 0x0352,
-			COMM_CMD_EXTR_TMPL_BEG			= 0x0360,	
-			COMM_CMD_EXTR_TMPL_DATA			= 0x0361,
-			COMM_CMD_EXTR_TMPL_JOIN			= 0x0362,
+			CMD_DELETE_USER				= 0x0340,
+			CMD_AFD_FIND_NSR			= 0x0351,
+			CMD_AFD_GET_SETOR537				= 0x0352,
+			CMD_EXTRACT_TMPL_BEGIN			= 0x0360,	
+			CMD_EXTRACT_TMPL_DATA			= 0x0361,
+			CMD_JOIN_TEMPLATES			= 0x0362,
 			COMM_CMD_GET_PARAMS				= 0x0370,
 			COMM_CMD_SET_PARAMS				= 0x0371,
-			COMM_CMD_CLEAR_ADMIN			= 0x0380,
+			CMD_REMOVE_ADMINS			= 0x0380,
 			/// <summary>
 			/// Each of the three reply codes uses its own bit: 0x1000, 0x2000 and 0x4000.
 			/// </summary>
-			COMM_CMD_OK						= 0x1000,
-			COMM_CMD_ERROR					= 0x2000,
-			COMM_CMD_BUSY					= 0x4000
+			CMD_GOOD_INPUT						= 0x1000,
+			CMD_ERROR_INPUT					= 0x2000,
+			CMD_REP_NOT_IDLE					= 0x4000
 		}
 
 		// Get / Set Horario de verao
