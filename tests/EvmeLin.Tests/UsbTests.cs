@@ -4,7 +4,7 @@ using System.Linq;
 using Briledex;
 using Xunit;
 
-namespace EvmeLin.Tests
+namespace Briledex.Tests
 {
     public class UsbTests : IDisposable
     {
