@@ -30,7 +30,7 @@ namespace RepDevice
         // Identity (configuration).
         public string Serial = "00014003711234567";
         public uint RepVer = 257;
-        public int VersaoFW = 0x118, VersaoMRP = 0x418;
+        public int VersaoFW = 0x205, VersaoMRP = 0x310;
         public uint Passcode = 0;
         public string Login = "admin", Senha = "admin";
         public bool Facial = false;
