@@ -1157,10 +1157,10 @@ namespace Briledex
                         resp = Encoding.ASCII.GetString(bytes);
                         int port;
 
-                        // An iDX reply carries its TCP port after the 12-character prefix. Replies
+                        // An iDX reply carries its TCP port after the 17-character prefix. Replies
                         // with a port that does not parse are ignored.
-                        if (resp.StartsWith("RENTELIO-REP_iDX:") && resp.Length > 12 &&
-                            Int32.TryParse(resp.Substring(12), out port))
+                        if (resp.StartsWith("RENTELIO-REP_iDX:") && resp.Length > 17 &&
+                            Int32.TryParse(resp.Substring(17), out port))
                         {
                             IPEndPoint rep = new IPEndPoint(IEP.Address, port);
                             // A device that answers both probes, or answers more than once, is

@@ -351,7 +351,5 @@ namespace RepDevice
         {
             return DateTime.ParseExact(l.Substring(10, 8), "ddMMyyyy", null);
         }
-
-        void IniciarDescoberta() { }
     }
 }
