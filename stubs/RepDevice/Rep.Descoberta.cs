@@ -10,7 +10,7 @@ namespace RepDevice
         void IniciarDescoberta()
         {
             var udp = new UdpClient(new IPEndPoint(IPAddress.Any, 1895));
-            abertos.Add(udp);
+            fechar.Add(udp.Close);
             Rodar(() =>
             {
                 while (!parado)

@@ -37,7 +37,7 @@ namespace RepDevice
             var l = new TcpListener(IPAddress.Loopback, porta);
             l.Start();
             IdClassPort = ((IPEndPoint)l.LocalEndpoint).Port;
-            abertos.Add(new Fechar(l.Stop));
+            fechar.Add(l.Stop);
             Rodar(() => Aceitar(l, AtenderIdClass));
         }
 

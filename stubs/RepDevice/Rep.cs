@@ -61,7 +61,7 @@ namespace RepDevice
         public int IdxPort { get; private set; }
         public int IdClassPort { get; private set; }
 
-        readonly List<IDisposable> abertos = new List<IDisposable>();
+        readonly List<Action> fechar = new List<Action>();
         volatile bool parado;
 
         /// <summary>Starts on 127.0.0.1 (port 0 picks a free one); discovery binds UDP 1895.</summary>
@@ -70,7 +70,7 @@ namespace RepDevice
             var idx = new TcpListener(IPAddress.Loopback, idxPort);
             idx.Start();
             IdxPort = ((IPEndPoint)idx.LocalEndpoint).Port;
-            abertos.Add(new Fechar(idx.Stop));
+            fechar.Add(idx.Stop);
             Rodar(() => Aceitar(idx, AtenderIdx));
             IniciarIdClass(idclassPort);
             if (descoberta)
@@ -80,15 +80,8 @@ namespace RepDevice
         public void Parar()
         {
             parado = true;
-            foreach (var a in abertos)
-                try { a.Dispose(); } catch { }
-        }
-
-        class Fechar : IDisposable
-        {
-            readonly Action a;
-            public Fechar(Action a) { this.a = a; }
-            public void Dispose() { a(); }
+            foreach (var f in fechar)
+                try { f(); } catch { }
         }
 
         static void Rodar(ThreadStart t)
