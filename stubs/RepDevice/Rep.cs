@@ -1,6 +1,6 @@
 // A plain stand-in for the time clock (REP), not a rebuild of any real clock. It answers the
 // library's requests in the form the library reads and keeps what it is told in memory, so every
-// answer comes from earlier input. See shared/DEVICE.md.
+// answer comes from earlier input.
 using System;
 using System.Collections.Generic;
 using System.Linq;
