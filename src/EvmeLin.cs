@@ -264,6 +264,7 @@ namespace Briledex
                     ip = json.IP;
                     netmask = json.Netmask;
                     gateway = json.Gateway;
+                    porta = (ushort)json.Port;
                     return true;
                 }
                 return false;
@@ -1082,10 +1083,10 @@ namespace Briledex
         {
             List<IPEndPoint> Reps = new List<IPEndPoint>();
             int BroadPort = 1895;
+            UdpClient udp = null;
 
             try
             {
-                UdpClient udp;
                 IPEndPoint Broadcast;
                 byte[] BroadBytes;
 
@@ -1188,6 +1189,10 @@ namespace Briledex
             catch (SocketException)
             {
                 // ignora!
+            }
+            finally
+            {
+                if (udp != null) udp.Close();
             }
             return Reps;
         }
@@ -1806,7 +1811,7 @@ namespace Briledex
 
                 // The cached batch is used up. A batch of exactly 1000 lines is taken to mean more
                 // may follow, so the next batch is requested starting after the last NSR loaded. A
-                // shorter batch ends the read.
+                // shorter batch, or an empty next batch, ends the read.
                 if (this.countAFD >= this.loadAFD.Length)
                 {
                     if (this.loadAFD.Length == 1000)
@@ -1814,7 +1819,7 @@ namespace Briledex
                         // The first nine characters of each record are its NSR. For example,
                         // "000001234..." continues from NSR 1235.
                         int lastNSRloaded = int.Parse(this.loadAFD[this.loadAFD.Length - 1].Substring(0, 9));
-                        if (!BuscarAFD(lastNSRloaded + 1, isRep671))
+                        if (!BuscarAFD(lastNSRloaded + 1, isRep671) || this.loadAFD.Length == 0)
                         {
                             return false;
                         }
@@ -2107,8 +2112,9 @@ namespace Briledex
                     dt.AcceptChanges();
                     return dt;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    OnLog("ERRO: " + e.Message + "\r\n" + e.StackTrace);
                 }
                 return null;
             }
@@ -2549,6 +2555,7 @@ namespace Briledex
             else if ((head.cmd & (int)Commands.CMD_REP_NOT_IDLE) != 0)
             {
                 this.OnLog("REP não está ocioso!");
+                return false;
             }
             else
             {
@@ -2556,7 +2563,6 @@ namespace Briledex
                 return false;
             }
 
-            // Also returns true when the clock is busy, with all outputs left empty.
             return true;
         }
 
@@ -2967,8 +2973,8 @@ namespace Briledex
                     this.OnLog(st);
                 }
                 // Keeps the local cache in step: an entry with the same PIS is replaced, otherwise
-                // the user is appended. This runs whether or not the device accepted the write.
-                if (m_usridClass != null)
+                // the user is appended. This runs only when the device accepted the write.
+                if (m_usridClass != null && st != null && st.isOK)
                 {
                     bool found = false;
                     for (int i = 0; i < m_usridClass.ListUsers.Length; ++i)
@@ -3045,7 +3051,7 @@ namespace Briledex
                 // The image is dropped before the request is cached, so the user list does not
                 // keep the Base64 photo in memory.
                 uur.Usuario[0].ImageB64 = null;
-                if (m_usridClass != null)
+                if (m_usridClass != null && gravouUsuario)
                 {
                     bool found = false;
                     for (int i = 0; i < m_usridClass.ListUsers.Length; ++i)
@@ -3111,7 +3117,7 @@ namespace Briledex
                     this.OnLog(st);
 
                 }
-                if (m_usridClass != null)
+                if (m_usridClass != null && st != null && st.isOK)
                 {
                     bool found = false;
                     for (int i = 0; i < m_usridClass.ListUsers.Length; ++i)
@@ -4177,6 +4183,9 @@ namespace Briledex
             catch (Exception ex)
             {
                 this.OnLog("Erro: " + ex.ToString());
+                // The socket of a failed attempt is closed, so the next Conectar does not replace
+                // it while it is still open.
+                if (m_Socket != null) { m_Socket.Close(); m_Socket = null; }
             }
 
             return ErrosRep.ErroOutro;

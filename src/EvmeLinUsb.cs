@@ -275,20 +275,23 @@ namespace Briledex {
     /// Cria os arquivos de usuários e digitais
     /// </summary>
     public bool FinalizarGravacao(string fileNameUsuarios, string fileNameDigitais) {
+      m_LastError = "";
       if ((m_Mode != Mode.Gravacao) || (m_WriteUsers == null)) {
         m_LastError = "IniciaGravacao precisa ser chamada antes!";
         return false;
       }
+      BinaryWriter bwTemplates = null;
+      BinaryWriter bwFingers = null;
       try {
         // FileMode.Create truncates an existing file.
-        BinaryWriter bwTemplates = new BinaryWriter(new FileStream(fileNameUsuarios, FileMode.Create));
-        BinaryWriter bwFingers = null;
+        bwTemplates = new BinaryWriter(new FileStream(fileNameUsuarios, FileMode.Create));
         if ((fileNameDigitais != null) && (fileNameDigitais != "")) {
           try {
             bwFingers = new BinaryWriter(new FileStream(fileNameDigitais, FileMode.Create));
           }
-          catch {
-            // ok, arquivo de digitais não poderá ser gravado.
+          catch (Exception e) {
+            // o arquivo de usuários ainda é gravado, sem digitais, mas a função retorna false.
+            m_LastError = "Exceção: " + e.Message;
           }
         }
         EvmeLinUsbUserManagement.GravarDados(m_WriteUsers, bwTemplates, bwFingers);
@@ -296,10 +299,15 @@ namespace Briledex {
         if (bwFingers != null)
           bwFingers.Close();
         // The mode stays Gravacao, so the same users can be written again or more can be added.
-        return true;
+        return m_LastError == "";
       }
       catch (Exception e) {
         m_LastError = "Exceção: " + e.Message;
+      }
+      finally {
+        // Closes what an exception above left open; a second Close does nothing.
+        try { if (bwTemplates != null) bwTemplates.Close(); } catch { }
+        try { if (bwFingers != null) bwFingers.Close(); } catch { }
       }
       return false;
     }

@@ -736,10 +736,16 @@ namespace Briledex
 			// The buffer is pinned so the collector cannot move it while StructureToPtr writes
 			// through the raw pointer.
 			GCHandle gch = GCHandle.Alloc(rawDatas, GCHandleType.Pinned);
-			IntPtr pbyte = gch.AddrOfPinnedObject();
-			// false is passed because the buffer is new and holds no earlier structure to free.
-			Marshal.StructureToPtr(anything, pbyte, false);
-			gch.Free();
+			try
+			{
+				IntPtr pbyte = gch.AddrOfPinnedObject();
+				// false is passed because the buffer is new and holds no earlier structure to free.
+				Marshal.StructureToPtr(anything, pbyte, false);
+			}
+			finally
+			{
+				gch.Free();
+			}
 			return rawDatas;
 		}
 

@@ -48,7 +48,8 @@ namespace Briledex
         public static string SendJsonSimple(string cURL, string cCMD)
         {
             Log($"{cURL} => {cCMD}");
-            var request = WebRequest.Create(cURL);
+            var request = (HttpWebRequest)WebRequest.Create(cURL);
+            request.ServerCertificateValidationCallback = Briledex.SSLValidator.ValidateCertificate;
             request.Timeout = TimeOut;
             request.ContentType = "application/json";
             request.Method = "POST";
@@ -162,6 +163,7 @@ namespace Briledex
                     Log("Enviando: " + cData);
 
                 var request = (HttpWebRequest)WebRequest.Create(cURL);
+                request.ServerCertificateValidationCallback = Briledex.SSLValidator.ValidateCertificate;
                 request.Timeout = TimeOut;
                 request.ContentType = "application/json";
                 request.Method = "POST";
@@ -404,10 +406,14 @@ namespace Briledex
         {
             cURL += "/template_extract.fcgi?session=" + session + "&width=" + width + "&height=" + height;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(cURL);
+            request.ServerCertificateValidationCallback = Briledex.SSLValidator.ValidateCertificate;
             request.Timeout = TimeOut;
             request.ContentType = "application/octet-stream";
             request.Method = "POST";
-            request.GetRequestStream().Write(bt, 0, bt.Length);
+            using (var rs = request.GetRequestStream())
+            {
+                rs.Write(bt, 0, bt.Length);
+            }
             TemplateResult response;
             using (var httpResponse = (HttpWebResponse)request.GetResponse())
             {

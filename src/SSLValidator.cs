@@ -8,16 +8,15 @@ namespace Briledex
 {
     public static class SSLValidator
     {
-        // Method that accepts the device's SSL certificate
+        // Method that accepts the device's SSL certificate, set by RestJSON on its own requests only
         public static bool ValidateCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             return true;
         }
 
-        // Method that overrides SSL validation and handles invalid certificates
+        // Method that relaxes the HTTP settings; the host program's certificate validation is left as it is
         public static void OverrideValidation()
         {
-            ServicePointManager.ServerCertificateValidationCallback = ValidateCertificate;
             ServicePointManager.Expect100Continue = false;
             //Enable header without Strict check
             SetAllowUnsafeHeaderParsing20();

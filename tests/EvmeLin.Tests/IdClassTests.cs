@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Net;
 using System.Text;
 using Briledex.iDClass;
 using RepDevice;
@@ -46,6 +47,9 @@ namespace Briledex.Tests
             Assert.Equal(("00014003711234567", "iDClass Bio", (bool?)true), (el.Serial, el.Modelo, el.IsFacial));
             Assert.True(el.GetModeloVersao(out string modelo));
             Assert.Equal("iDClass Bio 205 - 310", modelo);
+            // The clock's certificate is accepted on the library's requests only, not on the caller's.
+            var doChamador = WebRequest.Create(el.IP + "/get_about.fcgi");
+            Assert.Equal(WebExceptionStatus.TrustFailure, Assert.Throws<WebException>(() => doChamador.GetResponse()).Status);
 
             var outro = Conectar();
             Assert.True(outro.LerDataHora(out _, out _, out _, out _, out _, out _));
@@ -108,7 +112,7 @@ namespace Briledex.Tests
             Assert.True(el.LerConfigRedeV2(out string ip, out string mascara, out string gw, out int porta, out bool? dhcp));
             Assert.Equal(("127.0.0.21", "255.0.0.0", "127.0.0.2", 8080, (bool?)true), (ip, mascara, gw, porta, dhcp));
             Assert.True(el.LerConfigRede(out ip, out _, out _, out ushort p));
-            Assert.Equal(("127.0.0.21", (ushort)0), (ip, p));
+            Assert.Equal(("127.0.0.21", (ushort)8080), (ip, p));
             Assert.False(el.GravarConfigRede("127.0.0", "255.0.0.0", "127.0.0.1", 1, out gravou));
             Assert.False(el.GravarConfigRedeV2("127.0.0.999", "255.0.0.0", "127.0.0.1", 1, false));
         }
@@ -238,7 +242,15 @@ namespace Briledex.Tests
         {
             Assert.True(el.GravarEmpregador("12345678000190", 1, "0", "Empresa", "Rua", out _));
             Assert.True(el.GravarUsuario(12345678901, "Zé", 1, "", "", 0, 0, out _));
-            for (int i = 0; i < 2100; i++)
+            for (int i = 0; i < 998; i++)
+                rep.Marcar(12345678901);
+            // Exactly 1000 records: the next batch is empty and ends the read.
+            Assert.True(el.BuscarAFD(1));
+            int lidas = 0;
+            while (el.LerAFD(out _))
+                lidas++;
+            Assert.Equal(1000, lidas);
+            for (int i = 0; i < 1102; i++)
                 rep.Marcar(12345678901);
 
             Assert.True(el.BuscarAFD(1));
