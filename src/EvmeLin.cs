@@ -1718,9 +1718,9 @@ namespace Briledex
 
             // A single request may ask for at most 127 sectors, because num_setores is sent in one
             // byte. Callers must rely on the returned count, not on the count they asked for.
-            if (num_setores > 127)
+            if (num_setores > ETH_AFD_MAX_SETORES_POR_VEZ)
             {
-                num_setores = 127;
+                num_setores = ETH_AFD_MAX_SETORES_POR_VEZ;
             }
 
             // The log shows the inclusive range requested.
@@ -1757,7 +1757,7 @@ namespace Briledex
                         // Unless raw is set, the reply must be whole 509-byte sectors and no more
                         // than were requested. For example, 3 sectors arrive as 1527 bytes.
                         // Anything else discards the data and returns -1.
-                        if (data.Length % 509 != 0 || data.Length > 509 * num_setores)
+                        if (data.Length % MRP_TAM_DADOS_SETOR != 0 || data.Length > MRP_TAM_DADOS_SETOR * num_setores)
                         {
                             this.OnLog("Número inválido de bytes recebidos (" + data.Length + ")!");
                             data = null;
@@ -1765,7 +1765,7 @@ namespace Briledex
                         }
                         else
                         {
-                            num_lidos = data.Length / 509;
+                            num_lidos = data.Length / MRP_TAM_DADOS_SETOR;
                             this.OnLog(String.Format("Leu {0} setores OK", num_lidos));
                         }
                     }
@@ -2235,7 +2235,7 @@ namespace Briledex
                     m_Usuarios.Add(usr);
                     l_num_usuarios++;
                 }
-            } while (num_recebidos >= 100);
+            } while (num_recebidos >= ETH_MAX_USERS_PER_PACKET);
 
             num_usuarios = l_num_usuarios;
             if (l_num_usuarios == 0)
@@ -2850,7 +2850,7 @@ namespace Briledex
 
             // Names are cut to 52 characters, and a PIS with more than 12 digits keeps only its
             // first 12. For example, 1234567890123 becomes 123456789012.
-            if (nome.Length > 52) nome = nome.Substring(0, 52);
+            if (nome.Length > TAM_NOME_USUARIO) nome = nome.Substring(0, TAM_NOME_USUARIO);
             if (pis.ToString().Length > 12) pis = Convert.ToInt64(pis.ToString().Substring(0, 12));
 
             if (this.m_iDClassSession != null)
@@ -2908,7 +2908,7 @@ namespace Briledex
 
             if (!this.m_IsConnected) return false;
 
-            if (nome.Length > 52) nome = nome.Substring(0, 52);
+            if (nome.Length > TAM_NOME_USUARIO) nome = nome.Substring(0, TAM_NOME_USUARIO);
             // A CPF with more than 11 digits keeps only its first 11.
             if (cpf.ToString().Length > 11) cpf = Convert.ToInt64(cpf.ToString().Substring(0, 11));
 
@@ -3307,13 +3307,13 @@ namespace Briledex
             head.cmd = (int)Commands.CMD_CREATE_UPDATE_TEMPLATE;
             packet_template req = new packet_template();
             req.pis_mais_sig = pis_mais_sig; req.pis_menos_sig = pis_menos_sig;
-            // The template field has a fixed size of 4096 - 9 bytes. Shorter input is zero-padded
-            // and longer input is cut.
-            req.template = new byte[4096 - 9];
-            Array.Clear(req.template, 0, 4096 - 9);
+            // The template field has a fixed size of TAM_TEMPLATE bytes. Shorter input is
+            // zero-padded and longer input is cut.
+            req.template = new byte[TAM_TEMPLATE];
+            Array.Clear(req.template, 0, TAM_TEMPLATE);
             Int32 len_copia = template_bin.Length;
-            if (len_copia > 4096 - 9)
-                len_copia = 4096 - 9;
+            if (len_copia > TAM_TEMPLATE)
+                len_copia = TAM_TEMPLATE;
             Array.Copy(template_bin, req.template, len_copia);
             req.hton();
 
@@ -4254,7 +4254,7 @@ namespace Briledex
             packet_auth_req req = new packet_auth_req();
             // The auth request carries a fixed magic value, client version 1 and the caller's
             // passcode, all in network byte order.
-            req.magic = 0xF10DA15E; req.pc_ver = 1; req.passcode = passcode;
+            req.magic = COMM_AUTH_MAGIC; req.pc_ver = COMM_PC_VER; req.passcode = passcode;
             req.hton();
             if (!this.Send(ref head, req))
             {

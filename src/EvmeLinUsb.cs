@@ -232,8 +232,8 @@ namespace Briledex {
         m_LastError = "IniciaGravacao precisa ser chamada antes!";
         return false;
       }
-      // An empty array passes; only null or more than 4087 bytes is rejected.
-      if ((template_bin == null) || (template_bin.Length > 4087)) {
+      // An empty array passes; only null or more than TAM_TEMPLATE bytes is rejected.
+      if ((template_bin == null) || (template_bin.Length > ProtoPackets.TAM_TEMPLATE)) {
         m_LastError = "Template inválido!";
         return false;
       }

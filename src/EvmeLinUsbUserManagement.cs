@@ -35,11 +35,11 @@ namespace Briledex
             public uint cartao_rfid;
             public uint codigo;
             public byte num_digitais; //Max= 10.
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = ProtoPackets.TAM_SENHA)]
             private byte[] bytesSenha;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 52)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = ProtoPackets.TAM_NOME_USUARIO)]
             private byte[] bytesNome;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = ProtoPackets.TAM_CARTAO_BARRAS)]
             private byte[] bytesBarras;
             public byte privilegios; //Nível
 
@@ -69,14 +69,14 @@ namespace Briledex
                 set
                 {
                     if (bytesSenha == null)
-                        bytesSenha = new byte[6];
-                    Array.Clear(bytesSenha, 0, 6);
+                        bytesSenha = new byte[ProtoPackets.TAM_SENHA];
+                    Array.Clear(bytesSenha, 0, ProtoPackets.TAM_SENHA);
                     if (value != null)
                     {
                         byte[] aux = s_Enc.GetBytes(value);
-                        if (aux.Length > 6)
+                        if (aux.Length > ProtoPackets.TAM_SENHA)
                         {
-                            Array.Copy(aux, bytesSenha, 6);
+                            Array.Copy(aux, bytesSenha, ProtoPackets.TAM_SENHA);
                             return;
                         }
 
@@ -103,14 +103,14 @@ namespace Briledex
                 set
                 {
                     if (bytesNome == null)
-                        bytesNome = new byte[52];
-                    Array.Clear(bytesNome, 0, 52);
+                        bytesNome = new byte[ProtoPackets.TAM_NOME_USUARIO];
+                    Array.Clear(bytesNome, 0, ProtoPackets.TAM_NOME_USUARIO);
                     if (value != null)
                     {
                         byte[] aux = s_Enc.GetBytes(value);
-                        if (aux.Length > 52)
+                        if (aux.Length > ProtoPackets.TAM_NOME_USUARIO)
                         {
-                            Array.Copy(aux, bytesNome, 52);
+                            Array.Copy(aux, bytesNome, ProtoPackets.TAM_NOME_USUARIO);
                             return;
                         }
                         Array.Copy(aux, bytesNome, aux.Length);
@@ -135,14 +135,14 @@ namespace Briledex
                 set
                 {
                     if (bytesBarras == null)
-                        bytesBarras = new byte[16];
-                    Array.Clear(bytesBarras, 0, 16);
+                        bytesBarras = new byte[ProtoPackets.TAM_CARTAO_BARRAS];
+                    Array.Clear(bytesBarras, 0, ProtoPackets.TAM_CARTAO_BARRAS);
                     if (value != null)
                     {
                         byte[] aux = s_Enc.GetBytes(value);
-                        if (aux.Length > 16)
+                        if (aux.Length > ProtoPackets.TAM_CARTAO_BARRAS)
                         {
-                            Array.Copy(aux, bytesBarras, 16);
+                            Array.Copy(aux, bytesBarras, ProtoPackets.TAM_CARTAO_BARRAS);
                             return;
                         }
                         Array.Copy(aux, bytesBarras, aux.Length);
@@ -182,11 +182,11 @@ namespace Briledex
                             // Null entries are skipped and not counted.
                             if (aDig != null)
                             {
-                                // Every template takes exactly 4087 bytes. Longer ones are cut and
-                                // shorter ones are padded with zeros.
-                                byte[] bBuffer = new byte[4087]; //TEMPLATE_FFD_SIZE
-                                if (aDig.Length > 4087)
-                                    Array.Copy(aDig, 0, bBuffer, 0, 4087);
+                                // Every template takes exactly TAM_TEMPLATE bytes. Longer ones are
+                                // cut and shorter ones are padded with zeros.
+                                byte[] bBuffer = new byte[ProtoPackets.TAM_TEMPLATE];
+                                if (aDig.Length > ProtoPackets.TAM_TEMPLATE)
+                                    Array.Copy(aDig, 0, bBuffer, 0, ProtoPackets.TAM_TEMPLATE);
                                 else
                                     aDig.CopyTo(bBuffer, 0);
                                 bwTmpl.Write(bBuffer);
@@ -239,7 +239,7 @@ namespace Briledex
                 {
                     byte[][] aTmpls = new byte[uus.num_digitais][];
                     for (int j = 0; j < uus.num_digitais; j++)
-                        aTmpls[j] = brTmpl.ReadBytes(4087);
+                        aTmpls[j] = brTmpl.ReadBytes(ProtoPackets.TAM_TEMPLATE);
                     cusr.Digitais = aTmpls;
                 }
 

@@ -172,7 +172,7 @@ namespace Briledex
 			/// <summary>
 			/// A 6-byte field; text longer than 6 bytes is cut to 6.
 			/// </summary>
-			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]    // 6
+			[MarshalAs(UnmanagedType.ByValArray, SizeConst = TAM_SENHA)]    // 6
 			byte[] bytesSenha;
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst = TAM_NOME_USUARIO)]
 			byte[] bytesNome;
@@ -213,16 +213,16 @@ namespace Briledex
 				set
 				{
 					if (bytesSenha == null)
-						bytesSenha = new byte[6];
+						bytesSenha = new byte[TAM_SENHA];
 
-					Array.Clear(bytesSenha, 0, 6);
+					Array.Clear(bytesSenha, 0, TAM_SENHA);
 
 					if (value != null)
 					{
 						byte[] readBytes = s_Enc.GetBytes(value);
 
-						if (readBytes.Length > 6)
-							Array.Copy(readBytes, bytesSenha, 6);
+						if (readBytes.Length > TAM_SENHA)
+							Array.Copy(readBytes, bytesSenha, TAM_SENHA);
 						else
 							Array.Copy(readBytes, bytesSenha, readBytes.Length);
 					}
