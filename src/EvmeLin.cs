@@ -1398,16 +1398,16 @@ namespace Briledex
             }
 
             cei = cei.Replace(".", "").Replace(",", "").Replace("-", "").Trim();
-            ulong ceiCnpj;
-            if (!UInt64.TryParse(cei, out ceiCnpj))
+            ulong ceiNumero;
+            if (!UInt64.TryParse(cei, out ceiNumero))
             {
                 this.OnLog("GravarEmpregador: CEI inválido!");
                 return false;
             }
 
             cpf = cpf.Replace(".", "").Replace(",", "").Replace("-", "").Trim();
-            ulong cpfLenght;
-            if (!UInt64.TryParse(cpf, out cpfLenght))
+            ulong cpfNumero;
+            if (!UInt64.TryParse(cpf, out cpfNumero))
             {
                 this.OnLog("GravarEmpregador: CPF inválido!");
                 return false;
@@ -1416,7 +1416,7 @@ namespace Briledex
             EmpregadorRequest empreg;
             // A CPF of 0 means keep the stored one. The current company record is loaded as the
             // base, and a stored 0 is sent as 1.
-            if (cpfLenght == 0)
+            if (cpfNumero == 0)
             {
                 EmpregadorResult empregador = (EmpregadorResult)RestJSON.SendJson(m_ip, "load_company", typeof(EmpregadorResult), m_iDClassSession, iDClassPort);
 
@@ -1426,8 +1426,7 @@ namespace Briledex
                     return false;
                 }
 
-                // cpfLenght holds the CPF value, not a length.
-                cpfLenght = (empregador.Empresa.CPF == 0) ? (ulong)1 : empregador.Empresa.CPF;
+                cpfNumero = (empregador.Empresa.CPF == 0) ? (ulong)1 : empregador.Empresa.CPF;
                 empreg = new EmpregadorRequest(empregador.Empresa);
             }
             else
@@ -1437,9 +1436,9 @@ namespace Briledex
             empreg.Empresa.DocumentoTipo = tipoDocumento;
             empreg.Empresa.Documento = doc;
             empreg.Empresa.RazaoSocial = razaoSocial;
-            empreg.Empresa.CEI = ceiCnpj;
+            empreg.Empresa.CEI = ceiNumero;
             empreg.Empresa.Endereco = endereco;
-            empreg.Empresa.CPF = cpfLenght;
+            empreg.Empresa.CPF = cpfNumero;
 
             StatusResult st = (StatusResult)RestJSON.SendJson(m_ip, empreg, typeof(StatusResult), m_iDClassSession, iDClassPort);
             this.OnLog(st);
@@ -1726,7 +1725,7 @@ namespace Briledex
             // The log shows the inclusive range requested.
             this.OnLog(String.Format("@AfdLerSetores(): {0} - {1}", (int)setor_ini, (int)setor_ini + num_setores - 1));
             packet_head head = new packet_head();
-            head.cmd = (int)Commands.CMD_AFD_GET_SETOR537;
+            head.cmd = (int)Commands.CMD_AFD_GET_SETORES;
             packet_afd_get_req req = new packet_afd_get_req();
             req.setor_ini = setor_ini;
             req.raw = (byte)(raw ? 1 : 0);
@@ -3701,9 +3700,9 @@ namespace Briledex
 
             if (this.m_iDClassSession != null)
             {
-                var is2 = new TemplateMergeRequest();
-                is2.Templates = new string[3] { Convert.ToBase64String(template1_bin), Convert.ToBase64String(template2_bin), Convert.ToBase64String(template3_bin) };
-                var json = RestJSON.SendJson<TemplateMergeResult>(m_ip, is2, m_iDClassSession, iDClassPort);
+                var merge = new TemplateMergeRequest();
+                merge.Templates = new string[3] { Convert.ToBase64String(template1_bin), Convert.ToBase64String(template2_bin), Convert.ToBase64String(template3_bin) };
+                var json = RestJSON.SendJson<TemplateMergeResult>(m_ip, merge, m_iDClassSession, iDClassPort);
                 OnLog(json);
                 if (json != null && json.isOK)
                 {

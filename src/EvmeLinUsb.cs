@@ -280,11 +280,11 @@ namespace Briledex {
         m_LastError = "IniciaGravacao precisa ser chamada antes!";
         return false;
       }
-      BinaryWriter bwTemplates = null;
+      BinaryWriter bwUsr = null;
       BinaryWriter bwFingers = null;
       try {
         // FileMode.Create truncates an existing file.
-        bwTemplates = new BinaryWriter(new FileStream(fileNameUsuarios, FileMode.Create));
+        bwUsr = new BinaryWriter(new FileStream(fileNameUsuarios, FileMode.Create));
         if ((fileNameDigitais != null) && (fileNameDigitais != "")) {
           try {
             bwFingers = new BinaryWriter(new FileStream(fileNameDigitais, FileMode.Create));
@@ -294,8 +294,8 @@ namespace Briledex {
             m_LastError = "Exceção: " + e.Message;
           }
         }
-        EvmeLinUsbUserManagement.GravarDados(m_WriteUsers, bwTemplates, bwFingers);
-        bwTemplates.Close();
+        EvmeLinUsbUserManagement.GravarDados(m_WriteUsers, bwUsr, bwFingers);
+        bwUsr.Close();
         if (bwFingers != null)
           bwFingers.Close();
         // The mode stays Gravacao, so the same users can be written again or more can be added.
@@ -306,7 +306,7 @@ namespace Briledex {
       }
       finally {
         // Closes what an exception above left open; a second Close does nothing.
-        try { if (bwTemplates != null) bwTemplates.Close(); } catch { }
+        try { if (bwUsr != null) bwUsr.Close(); } catch { }
         try { if (bwFingers != null) bwFingers.Close(); } catch { }
       }
       return false;

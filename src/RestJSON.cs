@@ -131,8 +131,8 @@ namespace Briledex
                 }
                 else
                 {
-                    DataContractAttribute daLogin = (DataContractAttribute)Attribute.GetCustomAttribute(tpSend, typeof(DataContractAttribute));
-                    cURL += daLogin.Name + ".fcgi";
+                    DataContractAttribute daSend = (DataContractAttribute)Attribute.GetCustomAttribute(tpSend, typeof(DataContractAttribute));
+                    cURL += daSend.Name + ".fcgi";
 
                     if (mode671 || query_params != null)
                         cURL += "?";
@@ -319,8 +319,8 @@ namespace Briledex
                 }
                 else
                 {
-                    DataContractAttribute daLogin = (DataContractAttribute)Attribute.GetCustomAttribute(tpSend, typeof(DataContractAttribute));
-                    cURL = "POST /" + daLogin.Name + ".fcgi HTTP/1.1\r\n";
+                    DataContractAttribute daSend = (DataContractAttribute)Attribute.GetCustomAttribute(tpSend, typeof(DataContractAttribute));
+                    cURL = "POST /" + daSend.Name + ".fcgi HTTP/1.1\r\n";
                     if (!string.IsNullOrEmpty(session) && tpSend.IsSubclassOf(typeof(SessionRequest)))
                         ((SessionRequest)objSend).Session = session;
                     using (MemoryStream ms = new MemoryStream())
