@@ -545,8 +545,7 @@ namespace Briledex
             if (!this.Receive(ref head, out data, typeof(packet_info_resp)))
                 return false;
 
-            packet_info_resp resp;
-            resp = new packet_info_resp();
+            packet_info_resp resp = new packet_info_resp();
             if (data != null)
             {
                 resp = (packet_info_resp)data;
@@ -1707,7 +1706,7 @@ namespace Briledex
 
             // Also reached when the clock reports it is not idle, so that case logs both messages.
             this.OnLog(String.Format("Não encontrou NSR {0} no REP!", nsr));
-            return false; ;
+            return false;
         }
 
         private int AfdLerSetores(uint setor_ini, int num_setores, out byte[] data, bool raw = false)
@@ -2337,8 +2336,7 @@ namespace Briledex
         {
             pis = codigo = privilegios = 0;
             rfid = 0;
-            string str;
-            nome = senha = barras = str = null;
+            nome = senha = barras = null;
             templates = null;
             matricula = 0;
 
@@ -2376,9 +2374,9 @@ namespace Briledex
             barras = usr.Barras;
             rfid = usr.RfId.HasValue ? (uint)usr.RfId : 0;
             // The admin flag becomes privilege 1, and a missing or false flag becomes 0.
-            privilegios = ((usr.Admin.HasValue ? ( usr.Admin.Value ? true : false) : false) ? 1 : 0);
+            privilegios = (usr.Admin ?? false) ? 1 : 0;
             matricula = usr.Matricula;
-            templates = usr.Templates != null ? usr.Templates : null;
+            templates = usr.Templates;
 
             this.m_CurUsuario++;
 
@@ -2390,8 +2388,7 @@ namespace Briledex
         {
             cpf = codigo = privilegios = 0;
             rfid = 0;
-            string str;
-            nome = senha = barras = str = null;
+            nome = senha = barras = null;
             templates = null;
             matricula = 0;
 
@@ -2424,9 +2421,9 @@ namespace Briledex
             codigo = usr.Codigo.HasValue ? (Int32)usr.Codigo : 0;
             barras = usr.Barras;
             rfid = usr.RfId.HasValue ? (uint)usr.RfId : 0;
-            privilegios = ((usr.Admin.HasValue ? (usr.Admin.Value ? true : false) : false) ? 1 : 0);
+            privilegios = (usr.Admin ?? false) ? 1 : 0;
             matricula = usr.Matricula;
-            templates = usr.Templates != null ? usr.Templates : null;
+            templates = usr.Templates;
 
             this.m_CurUsuario++;
 
@@ -2470,9 +2467,9 @@ namespace Briledex
             senha = usr.Senha;
             codigo = usr.Codigo.HasValue ? (Int32)usr.Codigo : 0;
             rfid = usr.RfId.HasValue ? (uint)usr.RfId : 0;
-            privilegios = ((usr.Admin.HasValue ? (usr.Admin.Value ? true : false) : false) ? 1 : 0);
+            privilegios = (usr.Admin ?? false) ? 1 : 0;
             matricula = usr.Matricula;
-            possui_face = (usr.PossuiFace.HasValue ? usr.PossuiFace.Value : false);
+            possui_face = usr.PossuiFace ?? false;
 
             this.m_CurUsuario++;
 
@@ -2592,7 +2589,6 @@ namespace Briledex
         public bool iDClass_LerDadosUsuario(Int64 pis, out string nome, out Int64 matricula, out int codigo, out string senha, 
             out string barras, out uint rfid, out int privilegios, out string[] templates)
         {
-            barras = null;
             nome = senha = barras = null;
             codigo = privilegios = 0;
             rfid = 0;
@@ -2628,7 +2624,7 @@ namespace Briledex
             codigo = usr.Codigo.HasValue ? (Int32)usr.Codigo : 0;
             barras = usr.Barras;
             rfid = usr.RfId.HasValue ? (uint)usr.RfId : 0;
-            privilegios = ((usr.Admin.HasValue ? (usr.Admin.Value ? true : false) : false) ? 1 : 0);
+            privilegios = (usr.Admin ?? false) ? 1 : 0;
             templates = usr.Templates;
 
             return true;
@@ -2637,7 +2633,6 @@ namespace Briledex
         public bool iDClass_LerDadosUsuario671(Int64 cpf, out string nome, out Int64 matricula, out int codigo, out string senha,
             out string barras, out uint rfid, out int privilegios, out string[] templates)
         {
-            barras = null;
             nome = senha = barras = null;
             codigo = privilegios = 0;
             rfid = 0;
@@ -2671,7 +2666,7 @@ namespace Briledex
             codigo = usr.Codigo.HasValue ? (Int32)usr.Codigo : 0;
             barras = usr.Barras;
             rfid = usr.RfId.HasValue ? (uint)usr.RfId : 0;
-            privilegios = ((usr.Admin.HasValue ? (usr.Admin.Value ? true : false) : false) ? 1 : 0);
+            privilegios = (usr.Admin ?? false) ? 1 : 0;
             templates = usr.Templates;
 
             return true;
@@ -2713,8 +2708,8 @@ namespace Briledex
             senha = usr.Senha;
             codigo = usr.Codigo.HasValue ? (Int32)usr.Codigo : 0;
             rfid = usr.RfId.HasValue ? (uint)usr.RfId : 0;
-            privilegios = ((usr.Admin.HasValue ? (usr.Admin.Value ? true : false) : false) ? 1 : 0);
-            possui_face = (usr.PossuiFace.HasValue ? usr.PossuiFace.Value : false);
+            privilegios = (usr.Admin ?? false) ? 1 : 0;
+            possui_face = usr.PossuiFace ?? false;
             image_timestamp = usr.ImageTimestamp.HasValue ? (uint)usr.ImageTimestamp : 0u;
 
             return true;
@@ -3023,7 +3018,7 @@ namespace Briledex
                 uur.Usuario[0].ImageB64 = image_b64;
                 // The timestamp is sent only together with an image. Without an image it is forced
                 // to 0.
-                uur.Usuario[0].ImageTimestamp = (UInt32)(image_b64 == null ? 0 : image_timestamp);
+                uur.Usuario[0].ImageTimestamp = image_b64 == null ? 0 : image_timestamp;
                 UserUpdateResult st =
                     RestJSON.SendJson<UserUpdateResult>(m_ip, uur, m_iDClassSession, iDClassPort, true, "do_match=" + (do_match ? "1" : "0"));
                 this.OnLog(st);
@@ -3213,9 +3208,7 @@ namespace Briledex
                 uur.Usuario[0].PIS = pis64;
                 uur.Usuario[0].RemoveTemplates = true;
                 var st = RestJSON.SendJson<StatusResult>(m_ip, uur, m_iDClassSession, iDClassPort);
-                // This cast does not change the type, it only picks the StatusResult logging
-                // overload.
-                OnLog((StatusResult)st);
+                OnLog(st);
                 return apagou = (st != null && st.isOK);
             }
 
@@ -3294,7 +3287,7 @@ namespace Briledex
                         uur.Usuario[0].Templates[t] = EvmeLin.TemplateToiDClass(templates[t]);
                     }
                     var st = RestJSON.SendJson<StatusResult>(m_ip, uur, m_iDClassSession, iDClassPort);
-                    OnLog((StatusResult)st);
+                    OnLog(st);
                     return gravou = (st != null && st.isOK); 
                 }
                 return false;
@@ -3576,12 +3569,9 @@ namespace Briledex
                 return true;
             }
 
-            packet_head head;
-
-            head = new packet_head();
+            packet_head head = new packet_head();
             head.cmd = (int)Commands.CMD_EXTRACT_TMPL_BEGIN;
-            packet_extr_tmpl_beg req;
-            req = new packet_extr_tmpl_beg();
+            packet_extr_tmpl_beg req = new packet_extr_tmpl_beg();
             req.width = (UInt16)width;
             req.height = (UInt16)height;
             req.hton();
@@ -3826,8 +3816,7 @@ namespace Briledex
             byte[] content = new byte[size];
             // Array.Copy throws if the stated size is larger than the array.
             Array.Copy(btTemplate, content, size);
-            var btnew = content;
-            return Convert.ToBase64String(btnew);
+            return Convert.ToBase64String(content);
         }
 
         #endregion
@@ -4223,9 +4212,7 @@ namespace Briledex
 
             try
             {
-                packet_head head;
-
-                head = new packet_head();
+                packet_head head = new packet_head();
                 head.cmd = (int)Commands.CMD_EXIT;
 
                 // CMD_EXIT is sent as a courtesy. The socket is closed in finally whether or not

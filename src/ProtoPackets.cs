@@ -762,7 +762,7 @@ namespace Briledex
 				throw new ArgumentException("Buffer too small for " + t.Name, "buffer");
 
 			GCHandle gch = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-			Object any = (Object)Marshal.PtrToStructure(gch.AddrOfPinnedObject(), t);
+			Object any = Marshal.PtrToStructure(gch.AddrOfPinnedObject(), t);
 			gch.Free();
 			return any;
 		}

@@ -383,7 +383,7 @@ namespace Briledex
                 else
                 {
                     var jsonObj = new DataContractJsonSerializer(tpResult);
-                    objResult = (T)jsonObj.ReadObject(ms);
+                    objResult = jsonObj.ReadObject(ms);
                 }
             }
             //Check if status parameter is present
