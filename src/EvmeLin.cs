@@ -1171,9 +1171,8 @@ namespace Briledex
 
                         if (resp.StartsWith("RENTELIO-REP_iDClass:") && resp.Length > 16)
                         {
-                            string serial = resp.Substring(16);
                             // An iDClass reply is listed on port 443. The text after the prefix is
-                            // read but not used.
+                            // not used.
                             IPEndPoint rep = new IPEndPoint(IEP.Address, 443);
                             if (!Reps.Contains(rep))
                                 Reps.Add(rep);
